@@ -1047,9 +1047,10 @@ public partial class MainWindow : Window
 
     private void ApplyProgress(UpdateProgress p)
     {
-        // Posted to the UI thread so updates work from any thread that reports. A null fraction
-        // switches the bar to indeterminate.
-        Dispatcher.UIThread.Post(() =>
+        // Run on the UI thread so updates work from any thread that reports; already there, it runs
+        // at once, so a late report cannot overwrite the final status. A null fraction switches
+        // the bar to indeterminate.
+        Dispatcher.UIThread.Invoke(() =>
         {
             StatusText.Text = p.Status;
             if (p.Fraction is { } f)
