@@ -93,30 +93,35 @@ public sealed class UpdateClient : IDisposable
         try
         {
             await DownloadVerifiedAsync(build, zip, progress, ct);
-            DeleteDirectory(staging);
-            ZipFile.ExtractToDirectory(zip, staging);
-            var files = GamePack.Collect(staging);
-            var installed = GamePack.Collect(current);
-            void Hashing(long done, long total) => progress.Report(new UpdateProgress
+            // Off the UI thread, so the window stays responsive and every progress report is
+            // queued before the caller resumes.
+            await Task.Run(() =>
             {
-                Fraction = total > 0 ? (double)done / total : null,
-                Status = "Проверка файлов…",
-            });
-            // The engine runtime is kept when it is byte-for-byte the installed one; then only
-            // this game's own files change.
-            if (GamePack.TrySplit(files, out var runtime, out var payload)
-                && GamePack.TrySplit(installed, out var installedRuntime, out var installedPayload)
-                && GamePack.FilesSha256(runtime, Hashing, ct) == GamePack.FilesSha256(installedRuntime, Hashing, ct))
-            {
-                foreach (var f in installedPayload)
-                    File.Delete(f.Absolute);
-                CopyFiles(payload, current, progress, ct);
-            }
-            else
-            {
-                DeleteDirectory(current);
-                CopyFiles(files, current, progress, ct);
-            }
+                DeleteDirectory(staging);
+                ZipFile.ExtractToDirectory(zip, staging);
+                var files = GamePack.Collect(staging);
+                var installed = GamePack.Collect(current);
+                void Hashing(long done, long total) => progress.Report(new UpdateProgress
+                {
+                    Fraction = total > 0 ? (double)done / total : null,
+                    Status = "Проверка файлов…",
+                });
+                // The engine runtime is kept when it is byte-for-byte the installed one; then only
+                // this game's own files change.
+                if (GamePack.TrySplit(files, out var runtime, out var payload)
+                    && GamePack.TrySplit(installed, out var installedRuntime, out var installedPayload)
+                    && GamePack.FilesSha256(runtime, Hashing, ct) == GamePack.FilesSha256(installedRuntime, Hashing, ct))
+                {
+                    foreach (var f in installedPayload)
+                        File.Delete(f.Absolute);
+                    CopyFiles(payload, current, progress, ct);
+                }
+                else
+                {
+                    DeleteDirectory(current);
+                    CopyFiles(files, current, progress, ct);
+                }
+            }, ct);
             File.WriteAllText(InstallRecordPath(game.Id), JsonSerializer.Serialize(new InstallRecord(game.Version, platform), Json));
         }
         finally
