@@ -195,6 +195,8 @@ public sealed class UpdateClient : IDisposable
     {
         if (!TryGetBuild(launcher, out var build))
             throw new InvalidOperationException("Нет сборки лаунчера для " + _platform + ".");
+        // Read before the running executable is moved aside, which would rename it here.
+        var executable = Environment.ProcessPath!;
         var work = Path.Combine(InstallPaths.DataRoot(), "launcher-update");
         var zip = Path.Combine(work, "launcher.zip");
         var staging = Path.Combine(work, "files");
@@ -219,7 +221,7 @@ public sealed class UpdateClient : IDisposable
         }
         // The new launcher must find the single-instance mutex free.
         SingleInstance.Release();
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false })?.Dispose();
+        Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false })?.Dispose();
     }
 
     public void Dispose() => _http.Dispose();
