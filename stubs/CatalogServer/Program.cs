@@ -4,13 +4,15 @@
  * builds of two exported games for linux-x64, linux-x86 and linux-arm64) and serves that folder
  * over HTTP on localhost. Each game zip is laid out as GamePack expects: an executable that writes
  * the arguments it got to logs/args.txt in its folder, a .pck, and data_<name>/ with <name>.dll,
- * <name>.runtimeconfig.json and a runtime dll. The manifest carries each zip's SHA-256.
+ * <name>.runtimeconfig.json and a runtime dll. A launcher build, when given, is offered for this
+ * machine's platform. The manifest carries each zip's SHA-256.
  *
  *   dotnet run --project stubs/CatalogServer -- [--port 8765] [--game-version 1.0.0]
  *       [--runtime 4.3] [--launcher-version 1.0.0 --launcher-dir <published launcher folder>]
  */
 using System.IO.Compression;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -63,9 +65,12 @@ public static class Catalog
         var launcherBuilds = new Dictionary<string, object>();
         if (!string.IsNullOrEmpty(launcherDir))
         {
-            var zip = $"builds/launcher-{launcherVersion}-linux-x64.zip";
+            // This machine's platform id, as the launcher's InstallPaths.PlatformId() computes it.
+            var platform = (OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux")
+                           + "-" + RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
+            var zip = $"builds/launcher-{launcherVersion}-{platform}.zip";
             ZipFile.CreateFromDirectory(launcherDir, Path.Combine(root, zip));
-            launcherBuilds["linux-x64"] = Build(root, baseUrl, zip);
+            launcherBuilds[platform] = Build(root, baseUrl, zip);
         }
         var manifest = new
         {

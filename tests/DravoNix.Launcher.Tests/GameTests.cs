@@ -74,12 +74,16 @@ public class GameTests
     public async Task Another_chosen_platform_asks_for_a_new_download()
     {
         using var server = new TestEnv.Server();
-        var config = TestEnv.Fresh(server.Url);
-        await TestEnv.Install(server.Url);
-        ConfigLoader.SetGameLaunchSettings(config, "ember-trail", "", "linux-x86");
-        ConfigLoader.SaveUser(config);
+        TestEnv.Fresh(server.Url);
+        var manifest = await TestEnv.Install(server.Url);
+        // A copy recorded as installed for another of the catalog's platforms than the one now resolved.
+        var chosen = InstallPaths.ResolveGamePlatform("ember-trail");
+        var other = manifest.AllGames().Single(g => g.Id == "ember-trail").Platforms.Keys.First(p => p != chosen);
+        var record = Path.Combine(InstallPaths.GameDir("ember-trail"), "installed.json");
+        File.WriteAllText(record, File.ReadAllText(record).Replace(chosen, other));
         var window = await TestEnv.OpenMain(w => w.Status().Contains("нужна повторная загрузка"), "platform message");
-        Assert.Equal("Установлена Linux x64. Выбрана Linux x86 — нужна повторная загрузка.", window.Status());
+        Assert.Equal($"Установлена {InstallPaths.PlatformLabel(other)}. Выбрана {InstallPaths.PlatformLabel(chosen)} — нужна повторная загрузка.",
+            window.Status());
         Assert.False(UpdateClient.GameReady("ember-trail", "1.0.0"));
         window.Close();
     }
