@@ -387,8 +387,10 @@ public partial class MainWindow : Window
             UpdateLauncherButton.IsVisible = launcherOutdated;
             ApplyCatalog(manifest, keepId);
             // Presenting the selection clears the busy state set above, through Ready or through
-            // the idle branch.
-            await ShowSelectedAsync(installIfNeeded: false);
+            // the idle branch. A job started before a quiet refresh ends keeps its status and
+            // buttons instead.
+            if (!quietRefresh || !_busy)
+                await ShowSelectedAsync(installIfNeeded: false);
             // Announced after presenting, so this message replaces the status that PresentSelected
             // wrote.
             if (announceResult)
@@ -399,6 +401,9 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            // A job started before a quiet refresh ends keeps its status and buttons.
+            if (quietRefresh && _busy)
+                return;
             // A listed catalog stays on screen. Play is enabled if the game is ready or any
             // executable is found in its current install folder, so an older build can still start
             // offline.

@@ -39,23 +39,40 @@ public class GameTests
         Directory.CreateDirectory(Current("logs"));
         File.WriteAllText(Current("logs/kept.txt"), "kept with the runtime");
         using (var server = new TestEnv.Server(gameVersion: "1.1.0"))
-        {
-            ConfigLoader.Current.ManifestUrl = server.Url;
-            ConfigLoader.SaveUser(ConfigLoader.Current);
-            var window = await TestEnv.OpenMain(w => w.Status() == "Доступна 1.1.0. Сейчас 1.0.0.", "update offer");
-            Assert.Equal("Обновить", window.Find<Button>("PlayButton").Content);
-            window.Find<Button>("PlayButton").Press();
-            await TestEnv.Until(() => window.Status() == "Ember Trail обновлена.", "update");
-            window.Close();
-        }
+            await UpdateWithRetryDuringDownload(server, "1.1.0", catalogDown: true);
         Assert.Equal("GDPC EmberTrail 1.1.0", File.ReadAllText(Current("EmberTrail.pck")));
         Assert.True(File.Exists(Current("logs/kept.txt")));
 
         // A new engine runtime replaces the whole folder.
         using (var server = new TestEnv.Server(gameVersion: "1.2.0", runtime: "4.4"))
-            await TestEnv.Install(server.Url);
+            await UpdateWithRetryDuringDownload(server, "1.2.0", catalogDown: false);
         Assert.False(File.Exists(Current("logs/kept.txt")));
-        Assert.True(UpdateClient.GameReady("ember-trail", "1.2.0"));
+    }
+
+    // Updates through the window after a failed try. Retry, still shown, is pressed during the download, with the
+    // catalog answering or not, and Play comes back only once the update is in.
+    private static async Task UpdateWithRetryDuringDownload(TestEnv.Server server, string version, bool catalogDown)
+    {
+        ConfigLoader.Current.ManifestUrl = server.Url;
+        ConfigLoader.SaveUser(ConfigLoader.Current);
+        var window = await TestEnv.OpenMain(w => w.Status().StartsWith($"Доступна {version}. Сейчас"), "update offer");
+        var play = window.Find<Button>("PlayButton");
+        Assert.Equal("Обновить", play.Content);
+        var builds = Path.Combine(server.Root, "builds");
+        Directory.Move(builds, builds + "-off");
+        play.Press();
+        await TestEnv.Until(() => window.Find<Button>("RetryButton").IsVisible, "failed update");
+        Directory.Move(builds + "-off", builds);
+        if (catalogDown)
+            File.Delete(Path.Combine(server.Root, "manifest.json"));
+        play.Press();
+        var playedEarly = false;
+        play.PropertyChanged += (_, e) => playedEarly |= e.Property == Button.IsEnabledProperty && play.IsEnabled
+            && !UpdateClient.GameReady("ember-trail", version);
+        window.Find<Button>("RetryButton").Press();
+        await TestEnv.Until(() => window.Status() == "Ember Trail обновлена.", "update");
+        Assert.False(playedEarly);
+        window.Close();
     }
 
     [Fact]
