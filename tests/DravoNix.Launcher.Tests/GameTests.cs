@@ -55,7 +55,8 @@ public class GameTests
     {
         ConfigLoader.Current.ManifestUrl = server.Url;
         ConfigLoader.SaveUser(ConfigLoader.Current);
-        var window = await TestEnv.OpenMain(w => w.Status().StartsWith($"Доступна {version}. Сейчас"), "update offer");
+        var offer = $"Доступна {version}. Сейчас {UpdateClient.ReadInstalledGameVersion("ember-trail")}.";
+        var window = await TestEnv.OpenMain(w => w.Status() == offer, "update offer");
         var play = window.Find<Button>("PlayButton");
         Assert.Equal("Обновить", play.Content);
         var builds = Path.Combine(server.Root, "builds");
