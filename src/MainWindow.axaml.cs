@@ -599,7 +599,7 @@ public partial class MainWindow : Window
         var installedPlatform = UpdateClient.ReadInstalledGamePlatform(game.Id);
         // Example: running launcher 1.0 with catalog 1.1, installed game 0.9 with no recorded
         // platform, and catalog game 1.0 give "Лаунчер 1.0 → 1.1   ·   Title: 0.9 / 1.0".
-        var gameExe = installed is null
+        var gameCell = installed is null
             ? "не установлена"
             : string.IsNullOrWhiteSpace(installedPlatform)
                 ? installed
@@ -608,7 +608,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(_catalogLauncherVersion)
             && !string.Equals(LauncherInfo.Version, _catalogLauncherVersion, StringComparison.Ordinal))
             launcherCell += " → " + _catalogLauncherVersion;
-        VersionsText.Text = $"{launcherCell}   ·   {game.DisplayTitle}: {gameExe} / {game.Version}";
+        VersionsText.Text = $"{launcherCell}   ·   {game.DisplayTitle}: {gameCell} / {game.Version}";
         return installed;
     }
 
