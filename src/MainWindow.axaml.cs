@@ -617,7 +617,7 @@ public partial class MainWindow : Window
         // An inline description from the catalog wins, and no cache or network is used.
         if (!string.IsNullOrWhiteSpace(game.Description))
         {
-            DescriptionText.Text = game.Description!.Trim();
+            DescriptionText.Text = game.Description.Trim();
             return;
         }
 
