@@ -1,4 +1,4 @@
-// Job 2 (catalog load, Refresh, Retry, offline) and the manifest's parsing and TryGetBuild rules.
+// The catalog (load, Refresh, Retry, offline) and the manifest's parsing and TryGetBuild rules.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Xunit;

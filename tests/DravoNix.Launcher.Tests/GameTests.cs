@@ -1,4 +1,4 @@
-// Job 3 (install, update, launch, uninstall, offline play, launcher update) and GamePack's rules.
+// Games (install, update, launch, uninstall, offline play), the launcher update and GamePack's rules.
 using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;

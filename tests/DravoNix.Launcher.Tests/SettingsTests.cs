@@ -1,4 +1,4 @@
-// Job 4 (settings, game settings, the remembered selection), the config overlay and the platform rules.
+// Settings, game settings, the remembered selection, the config overlay and the platform rules.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Xunit;

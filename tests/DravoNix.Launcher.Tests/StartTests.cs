@@ -1,4 +1,4 @@
-// Job 1: the window's title, and a second start that signals the first and exits.
+// Start: the window's title, and a second start that signals the first and exits.
 using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using Xunit;
